@@ -104,13 +104,14 @@ namespace IGSSExcelRTD.Tests
         }
 
         [Fact]
-        public void TopicsShareEntriesByCaseOfAtomAndErrorsShowAsText()
+        public void TopicsOfOnePairStayApartAndErrorsShowAsText()
         {
             Assert.Equal("42.5", Connect(1, "Tank1", "Level"));
             Assert.Equal("42.5", Connect(2, "Tank1", "LEVEL"));
+            m_server.DisconnectData(1);
             object[,] data = Refresh(out int nTopicCount);
             Assert.Equal(1, nTopicCount);
-            Assert.Equal(1, data[0, 0]);
+            Assert.Equal(2, data[0, 0]);
 
             Assert.Equal("Error updating Tank1!nosuch", Connect(3, "Tank1", "NoSuch"));
             Assert.Equal("ERROR IN VALUE", Connect(4, "Tank1"));

@@ -76,22 +76,25 @@ namespace IGSSExcelRTD
             RTDData rtd;
             ArrayList keysToRemove = new ArrayList();
 
-            // Keys are collected first and removed afterwards because removing from a Hashtable
-            // while enumerating it throws.
-            foreach (System.Collections.DictionaryEntry topic in m_colRTDData)
+            lock (m_colRTDData.SyncRoot)
             {
-                rtd = (RTDData)topic.Value;
-                if (rtd.m_nTopicID == TopicID)
+                // Keys are collected first and removed afterwards because removing from a Hashtable
+                // while enumerating it throws.
+                foreach (System.Collections.DictionaryEntry topic in m_colRTDData)
                 {
-                    // The key is object name plus lower-cased attribute name, the same form
-                    // ConnectData uses when adding the entry.
-                    keysToRemove.Add(rtd.m_strObjName + rtd.m_strAtomName);
+                    rtd = (RTDData)topic.Value;
+                    if (rtd.m_nTopicID == TopicID)
+                    {
+                        // The key is the topic ID, the same form ConnectData uses when adding the
+                        // entry.
+                        keysToRemove.Add(topic.Key);
+                    }
                 }
-            }
 
-            foreach (object key in keysToRemove)
-            {
-                m_colRTDData.Remove(key);
+                foreach (object key in keysToRemove)
+                {
+                    m_colRTDData.Remove(key);
+                }
             }
 
             if (((m_colRTDData.Count == 0) && (m_tmrTimer.Enabled)))
@@ -155,24 +158,25 @@ namespace IGSSExcelRTD
             try
             {
                 strObject = Strings.GetValue(0).ToString();
-                // The attribute name is lower-cased so different spellings share one entry, while
-                // the object name stays case-sensitive.
+                // The attribute name is lower-cased, while the object name stays case-sensitive.
                 strAtomName = Strings.GetValue(1).ToString().ToLower();
-                if (m_colRTDData.ContainsKey(strObject + strAtomName))
+                // Each topic has its own entry, so cells showing the same pair are all refreshed.
+                lock (m_colRTDData.SyncRoot)
                 {
-                    rtd = (RTDData)m_colRTDData[strObject + strAtomName];
+                    if (m_colRTDData.ContainsKey(TopicID))
+                    {
+                        rtd = (RTDData)m_colRTDData[TopicID];
+                    }
+                    else
+                    {
+                        rtd = new RTDData(ref m_db, strObject, strAtomName);
+                        m_colRTDData.Add(TopicID, rtd);
+                    }
+                    if (rtd.m_nTopicID == -1)
+                        rtd.m_nTopicID = TopicID;
+                    rtd.Update();
+                    value = rtd.m_value;
                 }
-                else
-                {
-                    rtd = new RTDData(ref m_db, strObject, strAtomName);
-                    m_colRTDData.Add(strObject + strAtomName, rtd);
-                }
-                // Only the first topic to subscribe a pair is recorded; a later topic for the same
-                // pair reuses the entry and keeps the first ID.
-                if (rtd.m_nTopicID == -1)
-                    rtd.m_nTopicID = TopicID;
-                rtd.Update();
-                value = rtd.m_value;
             }
             catch (Exception)
             {
@@ -195,16 +199,20 @@ namespace IGSSExcelRTD
         {
             RTDData rtd;
 
-            // Runs on a timer thread, so it enumerates the table while Excel calls may change it
-            // on another thread.
-            foreach (System.Collections.DictionaryEntry topic in m_colRTDData)
+            // Runs on a timer thread, so it holds the table's lock against Excel's calls and
+            // overlapping ticks.
+            lock (m_colRTDData.SyncRoot)
             {
-                rtd = (RTDData)topic.Value;
-                rtd.Update();
+                foreach (System.Collections.DictionaryEntry topic in m_colRTDData)
+                {
+                    rtd = (RTDData)topic.Value;
+                    rtd.Update();
+                }
             }
 
-            // Only signals Excel; Excel then calls RefreshData to collect the values.
-            m_xlRTDUpdate.UpdateNotify();
+            // Only signals Excel; Excel then calls RefreshData to collect the values. A tick
+            // queued before ServerTerminate finds no callback.
+            m_xlRTDUpdate?.UpdateNotify();
         }
     }
 }
