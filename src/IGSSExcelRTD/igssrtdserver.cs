@@ -97,7 +97,7 @@ namespace IGSSExcelRTD
                 }
             }
 
-            if (((m_colRTDData.Count == 0) && (m_tmrTimer.Enabled)))
+            if (m_colRTDData.Count == 0 && m_tmrTimer.Enabled)
             {
                 m_tmrTimer.Stop();
             }
